@@ -1,0 +1,52 @@
+namespace Vector.DaVinci.Workflow.ErrorHandling
+{
+    /// <summary>
+    /// What an error record is about; the record's text starts with this name.
+    /// </summary>
+    public enum ErrorId
+    {
+        ApiVersionMissing,
+        ApiVersionMissingSupport,
+        ApplicationPathError,
+        ApplicationPathSecurity,
+        CommandLineParser,
+        CommandlineSymbolDefinitionWithoutName,
+        CommandlineSymbolDefinitionWithoutValue,
+        DuplicateCommandlineSymbolDefinition,
+        FileAccess,
+        FileIO,
+        FileNotFound,
+        FilePermission,
+        InvalidApiFormat,
+        InvalidApiMajorMissing,
+        InvalidApiMinorVersionMissing,
+        InvalidApiNodeCount,
+        InvalidApiTokenConsumption,
+        InvalidArgument,
+        InvalidCommandlineSymbolDefinition,
+        InvalidFileName,
+        InvalidFilename,
+        MissingCommandlineSymbolDefinition,
+        MissingFilename,
+        NoUserVariableName,
+        NoUserVariableValue,
+        NodeTypeNotElement,
+        NotSupportedFile,
+        PathTooLong,
+        ProcessingError,
+        ProgramPathError,
+        ScriptOutOfMemory,
+        ScriptReadError,
+        UserVariableNameAlreadyUsed,
+        UserVariableXml,
+        UserVariableXmlFileNotFound,
+        XmlSchemaError,
+        XmlSchemaMissing,
+        XmlSchemaNodeType,
+        XmlSchemaWarning,
+        miCmdLineConstraintsViolateMultiplicity,
+        miNotAValidCmdLineArgument,
+        miOneScriptFileNeeded,
+        miToMuchScriptFileNeeded,
+    }
+}

@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Vector.DaVinci.Workflow.ErrorHandling
+{
+    /// <summary>
+    /// One error record: its id and the text made of the id's name and its arguments.
+    /// </summary>
+    public sealed class ErrorRecordItem
+    {
+        public ErrorRecordItem(ErrorId id, string text)
+        {
+            Id = id;
+            Text = text;
+        }
+
+        public ErrorId Id { get; private set; }
+
+        public string Text { get; private set; }
+    }
+
+    /// <summary>
+    /// Makes error records; the text is the id's name followed by the non-null arguments, e.g.
+    /// "FileNotFound: /tmp/a.py".
+    /// </summary>
+    public static class ErrorRecordItemFactory
+    {
+        public static ErrorRecordItem Error(ErrorId id, params object[] args)
+        {
+            var values = (args ?? new object[0]).Where(arg => arg != null).ToList();
+            string text = values.Any() ? string.Format("{0}: {1}", id, string.Join(", ", values)) : id.ToString();
+            return new ErrorRecordItem(id, text);
+        }
+
+        /// <summary>
+        /// A record for an error that ends the program; it has the same form as any other.
+        /// </summary>
+        public static ErrorRecordItem Fatal(ErrorId id, params object[] args)
+        {
+            return Error(id, args);
+        }
+    }
+
+    /// <summary>
+    /// The error records of this process.
+    /// </summary>
+    public sealed class ErrorRecordStore
+    {
+        private static readonly ErrorRecordStore s_instance = new ErrorRecordStore();
+
+        private readonly List<ErrorRecordItem> m_records = new List<ErrorRecordItem>();
+
+        private ErrorRecordStore()
+        {
+        }
+
+        public static ErrorRecordStore Instance
+        {
+            get { return s_instance; }
+        }
+
+        public IEnumerable<ErrorRecordItem> Records
+        {
+            get { return m_records; }
+        }
+
+        public int NumberOfErrors
+        {
+            get { return m_records.Count; }
+        }
+
+        public void Add(ErrorRecordItem item)
+        {
+            m_records.Add(item);
+        }
+    }
+}
