@@ -75,8 +75,13 @@ namespace Vector.DaVinci.Vase
                 return ExitProgram(cmdLineParser.VerboseDefined);
             }
 
-            // Definitions are checked against the reader's UserVariables, but nothing in this
-            // method calls Read, so that dictionary is still empty at this point.
+            cmdLineParser.Check();
+
+            if (cmdLineParser.UserVarFileDefined)
+            {
+                userVariableXmlReader.Read(cmdLineParser.UserVarFile);
+            }
+
             EvaluateCommandLineSymbolDefinitions(cmdLineParser, userVariableXmlReader, inputVariableDefinitions);
 
             // Any definition error stops the run before scripts are scanned, so no engine is
