@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -20,12 +21,21 @@ namespace Vector.DaVinci.Vase.Tests
 
         public static ProgramRun Launcher(string workDir, params string[] args)
         {
-            return Mono(workDir, null, Path.Combine(BinDir, "Vector.DaVinci.Vase.exe"), args);
+            return Mono(workDir, null, new[] { Path.Combine(BinDir, "Vector.DaVinci.Vase.exe") }.Concat(args));
         }
 
-        public static ProgramRun Mono(string workDir, string monoPath, string program, params string[] args)
+        /// <summary>
+        /// Runs a checker with the strict loader, as .NET Framework binds; monoPath stands for an
+        /// installed IronPython.
+        /// </summary>
+        public static ProgramRun Checker(string checker, string monoPath, params string[] args)
         {
-            var startInfo = new ProcessStartInfo("mono", string.Join(" ", new[] { program }.Concat(args).Select(arg => "\"" + arg + "\"")))
+            return Mono(Path.GetTempPath(), monoPath, new[] { "--assembly-loader=strict", checker }.Concat(args));
+        }
+
+        private static ProgramRun Mono(string workDir, string monoPath, IEnumerable<string> args)
+        {
+            var startInfo = new ProcessStartInfo("mono", string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
             {
                 WorkingDirectory = workDir,
                 UseShellExecute = false,
