@@ -19,7 +19,7 @@ namespace Vector.DaVinci.Framework.Common
 
         protected AbstractCmdLineParser(string[] args)
         {
-            m_args = args ?? new string[0];
+            m_args = args;
             Tokens = new List<string>();
         }
 

@@ -51,12 +51,9 @@ namespace Vector.DaVinci.Framework.Common
 
         private static int Exit(bool verbose, int exitCode)
         {
-            if (ErrorHandling != null)
+            foreach (ErrorRecordItem item in ErrorHandling.Records)
             {
-                foreach (ErrorRecordItem item in ErrorHandling.Records)
-                {
-                    Console.Error.WriteLine("[ERROR] {0}", item.Text);
-                }
+                Console.Error.WriteLine("[ERROR] {0}", item.Text);
             }
 
             if (verbose)

@@ -27,7 +27,7 @@ namespace Vector.DaVinci.Workflow.ErrorHandling
     {
         public static ErrorRecordItem Error(ErrorId id, params object[] args)
         {
-            var values = (args ?? new object[0]).Where(arg => arg != null).ToList();
+            var values = args.Where(arg => arg != null).ToList();
             string text = values.Any() ? string.Format("{0}: {1}", id, string.Join(", ", values)) : id.ToString();
             return new ErrorRecordItem(id, text);
         }
