@@ -4,17 +4,14 @@ using System.Linq;
 namespace Vector.DaVinci.Workflow.ErrorHandling
 {
     /// <summary>
-    /// One error record: its id and the text made of the id's name and its arguments.
+    /// One error record: the text made of its id's name and its arguments.
     /// </summary>
     public sealed class ErrorRecordItem
     {
-        public ErrorRecordItem(ErrorId id, string text)
+        public ErrorRecordItem(string text)
         {
-            Id = id;
             Text = text;
         }
-
-        public ErrorId Id { get; private set; }
 
         public string Text { get; private set; }
     }
@@ -29,7 +26,7 @@ namespace Vector.DaVinci.Workflow.ErrorHandling
         {
             var values = args.Where(arg => arg != null).ToList();
             string text = values.Any() ? string.Format("{0}: {1}", id, string.Join(", ", values)) : id.ToString();
-            return new ErrorRecordItem(id, text);
+            return new ErrorRecordItem(text);
         }
 
         /// <summary>
