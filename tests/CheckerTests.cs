@@ -16,6 +16,10 @@ namespace Vector.DaVinci.Vase.Tests
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("[INFO] Expected version of IronPython found on this machine", run.Out);
+
+            run = ProgramRun.Checker(Checker, IronPython);
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal("", run.Out + run.Err);
         }
 
         [Fact]
@@ -47,12 +51,10 @@ namespace Vector.DaVinci.Vase.Tests
             Assert.Contains("[ERROR] Internal error: improper installation of " + engine, run.Err);
         }
 
-        [Theory]
-        [InlineData]
-        [InlineData("-v", "-v")]
-        public void ABadCommandLineGivesMinus100(params string[] args)
+        [Fact]
+        public void ARepeatedVerboseGivesMinus100()
         {
-            Assert.Equal(156, ProgramRun.Checker(Checker, IronPython, args).ExitCode);
+            Assert.Equal(156, ProgramRun.Checker(Checker, IronPython, "-v", "-v").ExitCode);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -47,7 +48,7 @@ namespace Vector.DaVinci.Vase.Tests
         [Fact]
         public void LongFormsAndResponseFilesReachTheEngine()
         {
-            ProgramRun run = ProgramRun.Launcher(Dir, "--python=plain.py", "@args.txt");
+            ProgramRun run = ProgramRun.Launcher(Dir, "--Python=plain.py", "@args.txt");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("Vector.DaVinci.Vase.API1 -a m.arxml -s lib -y plain.py", run.Out);
@@ -61,6 +62,7 @@ namespace Vector.DaVinci.Vase.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("Vector.DaVinci.Vase.API2 -y1 api2.py -y2 api2.py", run.Out);
             AssertRefused("InvalidArgument: api2.py", "-y1", "api1.py", "-y2", "api2.py");
+            AssertRefused("InvalidArgument: api2.py", "-y1", "plain.py", "-y2", "api2.py");
         }
 
         [Theory]
@@ -76,6 +78,8 @@ namespace Vector.DaVinci.Vase.Tests
         [InlineData("miToMuchScriptFileNeeded", "-y", "api1.py", "-y3", "api1.py")]
         [InlineData("miCmdLineConstraintsViolateMultiplicity: --postfix", "-y", "api1.py", "-p", "a", "-p", "b")]
         [InlineData("CommandLineParser: missing.txt", "-y", "api1.py", "@missing.txt")]
+        [InlineData("miNotAValidCmdLineArgument: -x", "-y", "api1.py", "-x")]
+        [InlineData("DuplicateCommandlineSymbolDefinition: a", "-y", "api1.py", "-d", "a#1", "-d", "a#2")]
         public void CommandLineErrorsStopTheRun(string record, params string[] args)
         {
             AssertRefused(record, args);
@@ -102,9 +106,13 @@ namespace Vector.DaVinci.Vase.Tests
         }
 
         [Fact]
-        public void AMissingScriptIsReportedWithItsFullPath()
+        public void AScriptThatCannotBeOpenedIsReported()
         {
             AssertRefused("FileNotFound: " + Path.Combine(Dir, "nope.py"), "-y", "nope.py");
+
+            // A link to itself: opening it fails with a plain IOException.
+            Process.Start("ln", "-sf loop.py " + Path.Combine(Dir, "loop.py")).WaitForExit();
+            AssertRefused("ScriptReadError", "-y", "loop.py");
         }
 
         private static void AssertRefused(string record, params string[] args)

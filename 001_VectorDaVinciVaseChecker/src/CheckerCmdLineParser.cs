@@ -30,12 +30,12 @@ namespace Vector.DaVinci.Vase.Checker
     public CheckerCmdLineParser(string[] args)
       : base(args)
     {
-      // Verbose is declared MustBePresent, so Check passes only when -v or --verbose was given.
+      // Verbose is optional; Check fails only when -v or --verbose is given more than once.
       m_cmdParams = new Dictionary<CommandLineParameterEnum, CommandLineParameterInstance >()
       {
         {
           CommandLineParameterEnum.eVerbose, 
-         new CommandLineParameterInstance("-v", "--verbose", CommandLineParameterOccurrenceType.MustBePresent, false) 
+         new CommandLineParameterInstance("-v", "--verbose", CommandLineParameterOccurrenceType.ZeroToOne, false) 
         },
       };
     }
@@ -44,7 +44,7 @@ namespace Vector.DaVinci.Vase.Checker
     {
       ParseCmdLine(report);
 
-      var knownTokens = new HashSet<string>();
+      var knownTokens = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
       foreach (var paramInstance in m_cmdParams.Values)
       {
         knownTokens.Add(paramInstance.Id.ShortName);

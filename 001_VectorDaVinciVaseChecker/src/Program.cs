@@ -182,8 +182,12 @@ namespace Vector.DaVinci.Vase.Checker
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         // Success means the child exited within one second of being started with -h; its exit code
-        // is not checked.
+        // is not checked. A child still running then is killed.
         var hasExited = process.WaitForExit(1000);
+        if (!hasExited)
+        {
+          process.Kill();
+        }
         process.Close();
 
         return hasExited;

@@ -91,9 +91,9 @@ namespace Vector.DaVinci.Vase
                 return ExitProgramWithoutSuccess(cmdLineParser.VerboseDefined);
             }
 
-            // Empty means no script has set a version yet; the first script's token, even an empty
+            // Null means no script has set a version yet; the first script's token, even an empty
             // one, becomes the reference for all later scripts.
-            string majorApiVersion = string.Empty;
+            string majorApiVersion = null;
 
 
             // Every script is scanned even after an error so that all problems are collected
@@ -138,10 +138,9 @@ namespace Vector.DaVinci.Vase
                                         }
                                     } while (!fileReader.EndOfStream);
 
-                                    // A script without a token yields an empty token. When it
-                                    // comes first, the reference stays empty and the next script's
-                                    // token is taken over without a conflict report.
-                                    if (string.IsNullOrEmpty(majorApiVersion))
+                                    // A script without a token yields an empty token, which
+                                    // another script's token then has to match.
+                                    if (majorApiVersion == null)
                                     {
                                         //never touched
                                         majorApiVersion = currentToken;
@@ -191,6 +190,10 @@ namespace Vector.DaVinci.Vase
                 catch (PathTooLongException)
                 {
                     ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Error(ErrorId.PathTooLong, null, script));
+                }
+                catch (IOException ioException)
+                {
+                    ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Error(ErrorId.ScriptReadError, null, ioException.Message));
                 }
             }
 
@@ -442,16 +445,15 @@ namespace Vector.DaVinci.Vase
                 {
                     ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Error(ErrorId.CommandlineSymbolDefinitionWithoutValue, null, symbolDefinition));
                 }
-                // A name already loaded from the user-variable file is reported here, yet the
-                // definition is still added below.
-                if (userVariableXmlReader.UserVariables.ContainsKey(nameValuePair[0]))
+                // A name already loaded from the user-variable file or given by an earlier -d is
+                // reported here, yet the definition is still stored below.
+                if (userVariableXmlReader.UserVariables.ContainsKey(nameValuePair[0]) || commandLineSymbolDefinitions.ContainsKey(nameValuePair[0]))
                 {
                     ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Error(ErrorId.DuplicateCommandlineSymbolDefinition, null, nameValuePair[0]));
                 }
 
-                // An empty name or value is reported but still added; a name given twice on the
-                // command line makes Add throw ArgumentException.
-                commandLineSymbolDefinitions.Add(nameValuePair[0], nameValuePair[1]);
+                // An empty name or value is reported but still stored.
+                commandLineSymbolDefinitions[nameValuePair[0]] = nameValuePair[1];
             }
         }
 

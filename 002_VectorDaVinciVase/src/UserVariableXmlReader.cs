@@ -98,7 +98,12 @@ namespace Vector.DaVinci.Vase
                                 return;
                             }
 
-                            nav.MoveToFirstChild();
+                            // A group without child elements holds no variables.
+                            if (!nav.MoveToFirstChild())
+                            {
+                                continue;
+                            }
+
                             do
                             {
                                 if (nav.NodeType == XPathNodeType.Comment)

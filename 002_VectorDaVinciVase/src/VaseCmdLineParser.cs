@@ -405,14 +405,13 @@ namespace Vector.DaVinci.Vase
             ParseCmdLine(report);
 
             // All valid argument strings
-            var validArgs = new HashSet<string>();
+            var validArgs = new HashSet<string>(System.StringComparer.InvariantCultureIgnoreCase);
 
             // Preset flat hash for O(1) complexity
             foreach (var param in m_cmdParams.Values)
             {
                 // Both the short and the long name are stored so that either spelling is
-                // recognised. The HashSet compares case-sensitively, while Match below ignores
-                // letter case, so "-A" fails this test even though it would match "-a".
+                // recognised. Like Match below, the HashSet ignores letter case.
                 validArgs.Add(param.Id.ShortName);
                 validArgs.Add(param.Id.LongName);
             }
@@ -425,13 +424,13 @@ namespace Vector.DaVinci.Vase
                 // ... ignore rubbish, if any. This catches < -a "path/path/File.arxml> == <-a ""path/path/File.arxml">
                 // and other cases.
                 IgnoreRubbish(myEnumerator);
-                // An unknown token only creates a fatal record, and the record is not added to the
-                // store. The loop then continues, and the token matches no parameter.
+                // An unknown token adds a fatal record to the store, which stops the run. The loop
+                // then continues, and the token matches no parameter.
                 if (!validArgs.Contains(myEnumerator.Current))
                 {
                     // The record is built with the offending token as its argument, so the message
                     // can name the exact string the user typed.
-                    ErrorRecordItemFactory.Fatal(ErrorId.miNotAValidCmdLineArgument, null, myEnumerator.Current);
+                    ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Fatal(ErrorId.miNotAValidCmdLineArgument, null, myEnumerator.Current));
                 }
 
                 // step 2: distribute the tokens to the command line parameters 
