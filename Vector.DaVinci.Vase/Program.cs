@@ -32,8 +32,8 @@ namespace Vector.DaVinci.Vase
             {
                 object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false);
                 if (0 == attributes.Length) return "";
-                AssemblyFileVersionAttribute titleAttribute = attributes[0] as AssemblyFileVersionAttribute;
-                return null != titleAttribute ? titleAttribute.Version : "";
+                AssemblyFileVersionAttribute versionAttribute = attributes[0] as AssemblyFileVersionAttribute;
+                return null != versionAttribute ? versionAttribute.Version : "";
             }
         }
 
