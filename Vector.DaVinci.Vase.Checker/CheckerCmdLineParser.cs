@@ -143,8 +143,7 @@ namespace Vector.DaVinci.Vase.Checker
           return "";
         }
 
-        var value = instance.Values[0] as string;
-        return value;
+        return instance.Values[0];
       }
 
       return "";

@@ -151,8 +151,7 @@ namespace Vector.DaVinci.Vase.Checker
       try
       {
         // For "1" this gives API1\Vector.DaVinci.Vase.API1.exe beside the checker's own assembly.
-        var name = String.Format(@"{1}\API{0}\Vector.DaVinci.Vase.API{0}.exe", apiVersion, path);
-        stubLauncher = Path.GetFullPath(name);
+        stubLauncher = Path.GetFullPath(String.Format(@"{1}\API{0}\Vector.DaVinci.Vase.API{0}.exe", apiVersion, path));
       }
       catch (Exception)
       {

@@ -492,14 +492,12 @@ namespace Vector.DaVinci.Vase
         {
             // A null Current never matches, which protects the Equals calls from null.
             var current = myEnumerator.Current;
-            var shortForm = id.ShortName;
-            var longForm = id.LongName;
 
             // We have a match if the token is non-null and equals either of the short or long form,
             // while we ignore the letter case (because of Windows)
             return current != null
-                && (current.Equals(shortForm, System.StringComparison.InvariantCultureIgnoreCase)
-                || current.Equals(longForm, System.StringComparison.InvariantCultureIgnoreCase));
+                && (current.Equals(id.ShortName, System.StringComparison.InvariantCultureIgnoreCase)
+                || current.Equals(id.LongName, System.StringComparison.InvariantCultureIgnoreCase));
         }
 
         /// <summary>
@@ -554,7 +552,7 @@ namespace Vector.DaVinci.Vase
 
             // The caller passes in the defined test because Values[0] exists only when exactly one
             // value was given. Otherwise an empty string is returned.
-            return paramDefined ? cmdParam.Values[0] as string : "";
+            return paramDefined ? cmdParam.Values[0] : "";
         }
 
         /// <summary>
