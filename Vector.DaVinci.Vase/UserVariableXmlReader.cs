@@ -69,7 +69,6 @@ namespace Vector.DaVinci.Vase
                     // carries on and the schema errors are collected with the rest.
                     XmlReaderSettings settings = new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Document, ValidationType = ValidationType.Schema };
                     settings.Schemas.Add("", xmlSchemaPath);
-                    settings.ValidationType = ValidationType.Schema;
                     settings.ValidationEventHandler += ValidationHandler;
  
                     using (XmlReader reader = XmlReader.Create(fs, settings))
